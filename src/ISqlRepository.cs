@@ -41,3 +41,8 @@ public interface ISqlRepository<TContext, TEntity>
     Task<PagedResult<TEntity>> ExecuteAsync<TQuery>(TQuery query, string name, List<InputParameter> inputParameters)
             where TQuery : PagedQueryBase;
 }
+
+public interface ISqlRepository<TEntity> : ISqlRepository<DbContext, TEntity>
+    where TEntity : class
+{
+}
