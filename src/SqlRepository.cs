@@ -104,10 +104,10 @@ namespace CalteRel.Common.SqlServer
             if (output != null)
                 for (int i = 0; i < output.Count; i++)
                 {
-                    // The first output also gets a leading comma whenever an input list was
-                    // passed, even an empty one. For example, inputs A, B and output C give "exec
-                    // proc @A,@B, @C OUT ".
-                    if (i != 0 || input != null)
+                    // The first output gets a leading comma only after an input. For example,
+                    // inputs A, B and output C give "exec proc @A,@B, @C OUT ", and output C alone
+                    // gives "exec proc  @C OUT ".
+                    if (i != 0 || input?.Count > 0)
                     {
                         command += ",";
                     }

@@ -10,6 +10,7 @@ public abstract class SqlRepositoryTests<TContext> : IDisposable where TContext 
     {
         ["dbo.AuthorsByRole"] = "SELECT * FROM Authors WHERE Role = @Role",
         ["dbo.CountByRole"] = "SELECT COUNT(*) AS Total FROM Authors WHERE Role = @Role",
+        ["dbo.CountAuthors"] = "SELECT COUNT(*) AS Total FROM Authors",
     };
 
     private readonly string _path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.db");
@@ -143,6 +144,8 @@ public abstract class SqlRepositoryTests<TContext> : IDisposable where TContext 
     {
         var repository = Repository();
         Assert.Equal(2L, (await repository.ExecuteAsyncOutput("dbo.CountByRole", Role("admin"), Total())).Single().Value);
+        // With no inputs, the first output takes no leading comma.
+        Assert.Equal(3L, (await repository.ExecuteAsyncOutput("dbo.CountAuthors", new(), Total())).Single().Value);
     }
 
     [Fact]
