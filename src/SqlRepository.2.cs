@@ -96,7 +96,7 @@ public class SqlRepository<TContext, TEntity> : IDisposable, ISqlRepository<TCon
         {
             await _context.Database.ExecuteSqlRawAsync(command, sqlParams);
         }
-        catch (Exception) { }
+        catch (Exception) { throw; }
 
         return sqlParams.Where(p => p.Direction == System.Data.ParameterDirection.Output).ToList();
     }
@@ -208,7 +208,7 @@ public class SqlRepository<TContext, TEntity> : IDisposable, ISqlRepository<TCon
         _disposed = true;
     }
 
-    private static string QuoteProcedureName(string name)
+    internal static string? QuoteProcedureName(string? name)
     {
         if (string.IsNullOrEmpty(name))
             return name;

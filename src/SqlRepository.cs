@@ -85,7 +85,7 @@ namespace CalteRel.Common.SqlServer
         public async Task<IEnumerable<SqlParameter>> ExecuteAsyncOutput(string? name,
             List<InputParameter>? input, List<OutputParameter>? output)
         {
-            string command = $"exec {name} ";
+            string command = $"exec {SqlRepository<DbContext, TEntity>.QuoteProcedureName(name)} ";
             List<SqlParameter> sqlParameters = new List<SqlParameter>();
             if (input != null)
                 for (int i = 0; i < input.Count; i++)
@@ -134,6 +134,7 @@ namespace CalteRel.Common.SqlServer
             }
             catch (Exception)
             {
+                throw;
             }
 
             // After execution the provider writes returned values into these same SqlParameter
@@ -146,7 +147,7 @@ namespace CalteRel.Common.SqlServer
         public async Task<IEnumerable<TEntity>> ExecuteAsync(string? name,
             List<InputParameter>? parameters)
         {
-            string command = $"exec {name} ";
+            string command = $"exec {SqlRepository<DbContext, TEntity>.QuoteProcedureName(name)} ";
             List<SqlParameter> sqlParameters = new List<SqlParameter>();
             if (parameters != null)
                 for (int i = 0; i < parameters.Count; i++)
@@ -193,7 +194,7 @@ namespace CalteRel.Common.SqlServer
             List<InputParameter>? parameters)
             where TQuery : PagedQueryBase
         {
-            string command = $"exec {name} ";
+            string command = $"exec {SqlRepository<DbContext, TEntity>.QuoteProcedureName(name)} ";
             List<SqlParameter> sqlParameters = new List<SqlParameter>();
             if (parameters != null)
                 for (int i = 0; i < parameters.Count; i++)

@@ -140,12 +140,14 @@ public abstract class SqlRepositoryTests<TContext> : IDisposable where TContext 
     }
 
     [Fact]
-    public async Task ExecutesAProcedureForItsOutputs()
+    public async Task ExecutesAProcedureForItsOutputsAndThrowsWhenItFails()
     {
         var repository = Repository();
         Assert.Equal(2L, (await repository.ExecuteAsyncOutput("dbo.CountByRole", Role("admin"), Total())).Single().Value);
         // With no inputs, the first output takes no leading comma.
         Assert.Equal(3L, (await repository.ExecuteAsyncOutput("dbo.CountAuthors", new(), Total())).Single().Value);
+        // A failed call throws, so no unset output is read as a result.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => repository.ExecuteAsyncOutput("dbo.Missing", Role("admin"), Total()));
     }
 
     [Fact]
