@@ -170,22 +170,22 @@ namespace CalteRel.Common.SqlServer
                     .FromSqlRaw(command,
                         sqlParameters.ToArray()).ToListAsync();
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 // Dictionary.Add throws if two parameters share a name or one is named "command".
                 // That exception escapes this catch block.
-                Dictionary<string, Label> exception = new();
-                exception.Add("command", command);
+                Dictionary<string, Label> labels = new();
+                labels.Add("command", command);
 
                 if (parameters != null)
                     foreach (var parameter in parameters)
                     {
-                        exception.Add(parameter.ParameterName, $"{parameter.ParameterValue}");
+                        labels.Add(parameter.ParameterName, $"{parameter.ParameterValue}");
                     }
                 
                 // The failure is recorded as handled and an empty list is returned, so callers
                 // cannot tell a failed call from a query with no rows.
-                Agent.Tracer.CaptureException(e1, culprit: command, isHandled: true, labels: exception);
+                Agent.Tracer.CaptureException(ex, culprit: command, isHandled: true, labels: labels);
                 return new List<TEntity>();
             }
         }
@@ -219,18 +219,18 @@ namespace CalteRel.Common.SqlServer
                             .FromSqlRaw(command,
                                 sqlParameters.ToArray()).AsQueryable(), query);
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                Dictionary<string, Label> exception = new();
-                exception.Add("command", command);
+                Dictionary<string, Label> labels = new();
+                labels.Add("command", command);
 
                 if (parameters != null)
                     foreach (var parameter in parameters)
                     {
-                        exception.Add(parameter.ParameterName, $"{parameter.ParameterValue}");
+                        labels.Add(parameter.ParameterName, $"{parameter.ParameterValue}");
                     }
                 
-                Agent.Tracer.CaptureException(e1, culprit: command, isHandled: true, labels: exception);
+                Agent.Tracer.CaptureException(ex, culprit: command, isHandled: true, labels: labels);
                 // A failed call yields an empty page that keeps the requested page and size and
                 // reports zero totals.
                 return PagedResult<TEntity>.Create(new List<TEntity>(), query.Page, query.Results, 0,

@@ -122,13 +122,13 @@ public class SqlRepository<TContext, TEntity> : IDisposable, ISqlRepository<TCon
         }
         catch (Exception ex)
         {
-            var dicCtx = new Dictionary<string, Elastic.Apm.Api.Label>();
-            dicCtx.Add("command", command);
+            var labels = new Dictionary<string, Elastic.Apm.Api.Label>();
+            labels.Add("command", command);
             foreach (var p in parameters)
             {
-                dicCtx.Add(p.ParameterName, $"{p.ParameterValue}");
+                labels.Add(p.ParameterName, $"{p.ParameterValue}");
             }
-            Elastic.Apm.Agent.Tracer.CaptureException(ex, command, true, null, dicCtx);
+            Elastic.Apm.Agent.Tracer.CaptureException(ex, command, true, null, labels);
             return new List<TEntity>();
         }
     }
@@ -155,13 +155,13 @@ public class SqlRepository<TContext, TEntity> : IDisposable, ISqlRepository<TCon
         }
         catch (Exception ex)
         {
-            var dicCtx = new Dictionary<string, Elastic.Apm.Api.Label>();
-            dicCtx.Add("command", command);
+            var labels = new Dictionary<string, Elastic.Apm.Api.Label>();
+            labels.Add("command", command);
             foreach (var p in parameters)
             {
-                dicCtx.Add(p.ParameterName, $"{p.ParameterValue}");
+                labels.Add(p.ParameterName, $"{p.ParameterValue}");
             }
-            Elastic.Apm.Agent.Tracer.CaptureException(ex, command, true, null, dicCtx);
+            Elastic.Apm.Agent.Tracer.CaptureException(ex, command, true, null, labels);
             return PagedResult<TEntity>.Create(new List<TEntity>(), query.Page, query.Results, 0, 0);
         }
     }
