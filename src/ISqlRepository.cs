@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using System.Collections.Concurrent;
 using System.Linq.Expressions;
 using CalteRel.Common.Types;
 

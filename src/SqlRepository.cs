@@ -42,15 +42,13 @@ namespace CalteRel.Common.SqlServer
 
         public async Task<TEntity> GetAsync(Expression<Func<TEntity, bool>> predicate)
         {
-            IQueryable<TEntity> result = _objectSet.Where(predicate);
             // This throws if more than one row matches and returns null if none does.
-            return await result.SingleOrDefaultAsync();
+            return await _objectSet.Where(predicate).SingleOrDefaultAsync();
         }
 
         public async Task<IEnumerable<TEntity>> FindAsync(Expression<Func<TEntity, bool>> predicate)
         {
-            IQueryable<TEntity> result = _objectSet.Where(predicate);
-            return await result.ToListAsync();
+            return await _objectSet.Where(predicate).ToListAsync();
         }
 
         public async Task<PagedResult<TEntity>> BrowseAsync<TQuery>(Expression<Func<TEntity, bool>> predicate,
@@ -128,20 +126,11 @@ namespace CalteRel.Common.SqlServer
                     sqlParameters.Add(param);
                 }
 
-            try
-            {
-                await _context.Database.ExecuteSqlRawAsync(sql: command, parameters: sqlParameters);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            await _context.Database.ExecuteSqlRawAsync(sql: command, parameters: sqlParameters);
 
             // After execution the provider writes returned values into these same SqlParameter
             // objects, so the caller reads results from the returned list.
-            IEnumerable<SqlParameter> results =
-                sqlParameters.Where(p => p.Direction == System.Data.ParameterDirection.Output);
-            return results.ToList();
+            return sqlParameters.Where(p => p.Direction == System.Data.ParameterDirection.Output).ToList();
         }
 
         public async Task<IEnumerable<TEntity>> ExecuteAsync(string? name,
@@ -217,7 +206,7 @@ namespace CalteRel.Common.SqlServer
                     Pagination
                         .PaginateAsync(_objectSet
                             .FromSqlRaw(command,
-                                sqlParameters.ToArray()).AsQueryable(), query);
+                                sqlParameters.ToArray()), query);
             }
             catch (Exception ex)
             {

@@ -1,7 +1,6 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
-using CalteRel.Common;
 using CalteRel.Common.Types;
 
 namespace CalteRel.Common.SqlServer;
@@ -92,11 +91,7 @@ public class SqlRepository<TContext, TEntity> : IDisposable, ISqlRepository<TCon
             }
         }
 
-        try
-        {
-            await _context.Database.ExecuteSqlRawAsync(command, sqlParams);
-        }
-        catch (Exception) { throw; }
+        await _context.Database.ExecuteSqlRawAsync(command, sqlParams);
 
         return sqlParams.Where(p => p.Direction == System.Data.ParameterDirection.Output).ToList();
     }
@@ -151,7 +146,7 @@ public class SqlRepository<TContext, TEntity> : IDisposable, ISqlRepository<TCon
 
         try
         {
-            return await Pagination.PaginateAsync(_objectSet.FromSqlRaw(command, sqlParams.ToArray()).AsQueryable(), query);
+            return await Pagination.PaginateAsync(_objectSet.FromSqlRaw(command, sqlParams.ToArray()), query);
         }
         catch (Exception ex)
         {
